@@ -9,7 +9,7 @@ namespace BmsMonitor.App.Can;
 
 public static class CanCsv
 {
-    public static string Serialize(System.Collections.Generic.IEnumerable<object> items, bool grouped)
+    public static string Serialize(IEnumerable<object> items, bool grouped)
     {
         var csv = new StringBuilder(grouped
             ? "最后接收时间,ID,帧类型,分类,DLC,数据 HEX,次数,间隔 ms\r\n"
@@ -20,7 +20,7 @@ public static class CanCsv
             // An item that is not a CanMessageRow is cast to CanFrame, and that cast throws
             // InvalidCastException for any other type.
             var frame = row?.Frame ?? (CanFrame)item;
-            var values = new System.Collections.Generic.List<string>
+            var values = new List<string>
             {
                 frame.Timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
                 "0x" + frame.IdText,
@@ -37,7 +37,7 @@ public static class CanCsv
                 values.Add(row.IntervalMilliseconds?.ToString("F3", CultureInfo.InvariantCulture) ?? "");
             }
             // Embedded quotes are doubled, so the value a"b is written as "a""b".
-            csv.AppendLine(string.Join(",", System.Linq.Enumerable.Select(values, value => "\"" + value.Replace("\"", "\"\"") + "\"")));
+            csv.AppendLine(string.Join(",", values.Select(value => "\"" + value.Replace("\"", "\"\"") + "\"")));
         }
         return csv.ToString();
     }

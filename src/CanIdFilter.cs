@@ -13,17 +13,17 @@ public sealed class CanIdFilter
     private CanIdFilter((uint Start, uint End)[] ranges) => _ranges = ranges;
 
     public bool Matches(uint id) =>
-        _ranges.Length == 0 || System.Linq.Enumerable.Any(_ranges, range => id >= range.Start && id <= range.End);
+        _ranges.Length == 0 || _ranges.Any(range => id >= range.Start && id <= range.End);
 
     public static bool TryParse(string? text, out CanIdFilter filter)
     {
         // Every false return leaves the out filter as this empty, match-all filter.
         filter = new CanIdFilter([]);
         if (string.IsNullOrWhiteSpace(text)) return true;
-        var ranges = new System.Collections.Generic.List<(uint Start, uint End)>();
+        var ranges = new List<(uint Start, uint End)>();
         // Full-width commas and semicolons also count as separators, so "100-10F；150" yields the
         // ranges 0x100–0x10F and 0x150–0x150.
-        var pieces = (text ?? "").Replace('，', ',').Split([',', ';', '；', ' ', '\t', '\r', '\n'], System.StringSplitOptions.RemoveEmptyEntries);
+        var pieces = (text ?? "").Replace('，', ',').Split([',', ';', '；', ' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
         // Text made only of separators, such as ",;", fails here.
         if (pieces.Length == 0) return false;
         foreach (var piece in pieces)
@@ -42,7 +42,7 @@ public sealed class CanIdFilter
 
     private static bool ReadId(string text, out uint id)
     {
-        if (text.StartsWith("0x", System.StringComparison.OrdinalIgnoreCase)) text = text[2..];
+        if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) text = text[2..];
         // Digits are always read as hex with an optional 0x prefix, and values above 0x1FFFFFFF,
         // the 29-bit extended limit, are rejected.
         return uint.TryParse(text, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out id) && id <= 0x1FFFFFFF;

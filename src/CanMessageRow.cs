@@ -16,7 +16,7 @@ public sealed class CanMessageRow : INotifyPropertyChanged
     public string FrameType => Frame.FrameType;
     public int Dlc => Frame.Dlc;
     public string DataText => Frame.DataText;
-    public System.DateTime Timestamp => Frame.Timestamp;
+    public DateTime Timestamp => Frame.Timestamp;
     public long Count { get; private set; } = 1;
     public double? IntervalMilliseconds { get; private set; }
     public string IntervalText => IntervalMilliseconds?.ToString("F1", CultureInfo.InvariantCulture) ?? "—";
@@ -30,7 +30,7 @@ public sealed class CanMessageRow : INotifyPropertyChanged
         // Mixing identifiers would make Count and the interval meaningless, so a mismatched frame
         // throws instead of updating.
         if (frame.Id != Id || frame.IsExtended != IsExtended)
-            throw new System.ArgumentException("汇总报文的 ID 与帧类型必须一致。", nameof(frame));
+            throw new ArgumentException("汇总报文的 ID 与帧类型必须一致。", nameof(frame));
         var interval = (frame.Timestamp - Frame.Timestamp).TotalMilliseconds;
         // A frame stamped earlier than the stored one leaves the interval null, shown as a dash.
         // For example, 10:00:00.100 after 10:00:00.000 gives 100.0.
