@@ -23,7 +23,7 @@ public sealed class CanIdFilter
         var ranges = new List<(uint Start, uint End)>();
         // Full-width commas and semicolons also count as separators, so "100-10F；150" yields the
         // ranges 0x100–0x10F and 0x150–0x150.
-        var pieces = (text ?? "").Replace('，', ',').Split([',', ';', '；', ' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
+        var pieces = text.Replace('，', ',').Split([',', ';', '；', ' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
         // Text made only of separators, such as ",;", fails here.
         if (pieces.Length == 0) return false;
         foreach (var piece in pieces)
